@@ -139,7 +139,7 @@ public sealed class DesktopService : IDisposable
                 Path = path,
                 IsFolder = isFolder,
                 IsShellObject = isShell,
-                Name = isShell ? shell.FirstOrDefault(i => i.Path == path).DisplayName ?? path : DesktopItem.DisplayNameFor(path, isFolder)
+                Name = isShell ? shell.FirstOrDefault(i => i.ParsingName == path).DisplayName ?? path : DesktopItem.DisplayNameFor(path, isFolder)
             };
             // Only the first new item found takes the pending cell, which is then cleared.
             if (PendingCell is { } pending)

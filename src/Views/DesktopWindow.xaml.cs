@@ -33,6 +33,9 @@ public partial class DesktopWindow : Window
     public static readonly DependencyProperty IconBoxProperty =
         DependencyProperty.Register(nameof(IconBox), typeof(double), typeof(DesktopWindow), new PropertyMetadata(60d));
 
+    public static readonly DependencyProperty ShowLabelsProperty =
+        DependencyProperty.Register(nameof(ShowLabels), typeof(bool), typeof(DesktopWindow), new PropertyMetadata(true));
+
     private const double DragThreshold = 6;
 
     private readonly AppSettings _settings;
@@ -73,6 +76,8 @@ public partial class DesktopWindow : Window
     public double TileWidth { get => (double)GetValue(TileWidthProperty); set => SetValue(TileWidthProperty, value); }
 
     public double TileHeight { get => (double)GetValue(TileHeightProperty); set => SetValue(TileHeightProperty, value); }
+
+    public bool ShowLabels { get => (bool)GetValue(ShowLabelsProperty); set => SetValue(ShowLabelsProperty, value); }
 
     private double Margin_ => _settings.Margin;
 
@@ -206,6 +211,7 @@ public partial class DesktopWindow : Window
         // With IconBox 60 a tile is 94 wide, and 112 high with labels or 74 without.
         TileWidth = IconBox + 34;
         TileHeight = IconBox + (_settings.ShowLabels ? 52 : 14);
+        ShowLabels = _settings.ShowLabels;
 
         // A working area 1040 high with margin 10 leaves 1020, and 1020 / 112 gives 9 rows. The
         // Max calls keep at least one row even when the margins exceed the height.
@@ -567,7 +573,7 @@ public partial class DesktopWindow : Window
 
             ShellContextMenu.ShowForItems(this, paths, screenPoint,
                 session => ContextMenus.AddItemCommands(session, item, () => Activate(item), () => BeginRename(item)),
-                onClosed: () => _service.Refresh());
+                closed: () => _service.Refresh());
         }
         else
         {
@@ -579,7 +585,7 @@ public partial class DesktopWindow : Window
                     onArrange: () => { _service.ArrangeAll(); ApplyPositions(); },
                     onRefresh: () => { IconService.InvalidateAll(); _service.Refresh(); },
                     onExit: () => Application.Current.Shutdown()),
-                onClosed: () => _service.Refresh());
+                closed: () => _service.Refresh());
         }
 
         e.Handled = true;

@@ -457,7 +457,7 @@ public partial class GroupWindow : Window
         // deactivating and closing the card. Disposing it reactivates the window.
         using (Busy())
         {
-            foreach (var path in paths) ShellActions.Delete(path, permanent: false);
+            foreach (var path in paths) ShellActions.Delete(path);
             ReloadCurrent();
             _service.Refresh();
             LoadBinIcon();
