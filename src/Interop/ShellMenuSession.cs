@@ -231,7 +231,7 @@ public sealed class ShellMenuSession : IDisposable
             IntPtr.Zero);
         // Posting WM_NULL after TrackPopupMenuEx makes the menu close properly when the user
         // clicks elsewhere or switches tasks.
-        Native.SendMessage(_owner, Native.WM_NULL, IntPtr.Zero, IntPtr.Zero);
+        Native.PostMessage(_owner, Native.WM_NULL, IntPtr.Zero, IntPtr.Zero);
 
         // With TPM_RETURNCMD, 0 means the popup was dismissed without a choice.
         if (chosen == 0) return;

@@ -59,6 +59,9 @@ public sealed class AppSettings
     }
 
     int _saveScheduled;
+    // The thread that loads the settings (the UI thread in the app) is the one that changes them,
+    // so the deferred save goes back to it instead of serializing beside a change.
+    readonly SynchronizationContext? _owner = SynchronizationContext.Current;
 
     /// <summary>Positions churn during drag and rename; coalesce the disk writes.</summary>
     public void SaveDeferred()
@@ -72,7 +75,7 @@ public sealed class AppSettings
             // The flag is cleared before saving, so a change made during the write schedules
             // another one rather than being lost.
             Interlocked.Exchange(ref _saveScheduled, 0);
-            Save();
+            if (_owner is null) Save(); else _owner.Post(_ => Save(), null);
         });
     }
 

@@ -265,8 +265,9 @@ public sealed class DesktopService : IDisposable
             _      => ordered.ThenBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase),
         };
         var ordered2 = thenByName.ToList();
+        // Descending turns the order round within each group; folders still come first.
         if (_settings.SortDescending)
-            ordered2.Reverse();
+            ordered2 = Enumerable.Reverse(ordered2).OrderByDescending(i => i.IsFolder).ToList();
         var rows = Math.Max(1, RowCapacity);
         int col = 0, row = 0;
         foreach (var item in ordered2)

@@ -144,9 +144,8 @@ namespace DesktopGroups.Services
 
             string dir = Path.GetDirectoryName(path)!;
             string target = Path.Combine(dir, newName);
-            // Same path ignoring case: no move is made, so a change of letter case alone is not
-            // applied.
-            if (string.Equals(target, path, StringComparison.OrdinalIgnoreCase))
+            // Only the very same path makes no move; a change of letter case alone is still moved.
+            if (string.Equals(target, path, StringComparison.Ordinal))
             {
                 return path;
             }

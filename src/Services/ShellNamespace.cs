@@ -116,7 +116,7 @@ public static class ShellNamespace
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe")
             {
-                Arguments = "shell:" + parsingName.TrimStart(':'),
+                Arguments = "shell:" + parsingName,
                 UseShellExecute = true,
             });
         }
@@ -141,8 +141,8 @@ public static class ShellNamespace
 
             foreach (var item in bin.Items())
             {
-                // Detail column 1 is read as the item type.
-                string name = item.Name, path = item.Path, type = bin.GetDetailsOf(item, 1);
+                // The item's own type string; the bin's detail columns start with the original location.
+                string name = item.Name, path = item.Path, type = item.Type;
                 list.Add(new RecycleBinEntry(name, path, type, item.IsFolder));
             }
         }

@@ -304,6 +304,11 @@ public partial class DesktopWindow : Window
     {
         base.OnPreviewMouseLeftButtonDown(e);
 
+        // A click inside the rename box is left to the box, to place the caret or select text;
+        // a click anywhere else commits the rename.
+        if (_renaming is not null && Keyboard.FocusedElement is TextBox { IsMouseOver: true })
+            return;
+
         CommitRenameIfAny();
 
         var point = e.GetPosition(Root);

@@ -253,7 +253,7 @@ public partial class GlassMenuWindow : Window
         if (items.Count == 0) return;
 
         var anchor = source is null
-            ? new Point(Left + ActualWidth, Top)
+            ? new Point((Left + ActualWidth) * _dpiScale, Top * _dpiScale) // pixels, as PointToScreen gives
             : source.PointToScreen(new Point(source.ActualWidth - 6, -4)); // top-right of the row
 
         _pendingSubMenuRow = row;

@@ -31,6 +31,8 @@ public partial class GroupWindow : Window
     private readonly ObservableCollection<DesktopItem> _items = new();
     private readonly Stack<string> _history = new();
     private string _currentFolder;
+    // The group's own folder. It follows a rename from the title, while _group.Path keeps the old path.
+    private string _rootFolder;
     private bool _closing;
     private readonly double _dpiScale;
     private bool _placed;
@@ -56,7 +58,7 @@ public partial class GroupWindow : Window
         _service = service;
         _origin = origin;
         _dpiScale = dpiScale > 0 ? dpiScale : 1;
-        _currentFolder = group.Path;
+        _currentFolder = _rootFolder = group.Path;
         InitializeComponent();
         IconBox = iconBox > 0 ? iconBox : Math.Clamp(settings.IconSize > 0 ? settings.IconSize : 60, 32, 160);
         TileWidth = IconBox + 34;
@@ -197,7 +199,10 @@ public partial class GroupWindow : Window
         BackButton.Visibility = _history.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         // The state flags and header are reset before the await, so bin mode is already off when a
         // late bin load or click is compared against it.
-        FillItems(await Task.Run(() => DesktopService.EnumerateChildren(folder, int.MaxValue)));
+        var children = await Task.Run(() => DesktopService.EnumerateChildren(folder, int.MaxValue));
+        // A later folder load or the bin has taken the card over while this folder was read.
+        if (_binMode || folder != _currentFolder) return;
+        FillItems(children);
         PlaceWindow(keepCenter: true);
         FadeContent();
         await LoadIconsAsync();
@@ -328,6 +333,8 @@ public partial class GroupWindow : Window
     protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         base.OnPreviewMouseLeftButtonDown(e);
+        // A click inside the rename box is left to the box, to place the caret or select text.
+        if (_renamingItem != null && Keyboard.FocusedElement is TextBox { IsMouseOver: true }) return;
         var item = FindItem(e.OriginalSource as DependencyObject);
         if (item == null) return;
         _pressedItem = item;
@@ -470,7 +477,7 @@ public partial class GroupWindow : Window
         e.Handled = true;
         // The bin button toggles between views: a second press returns to the group root, not to
         // the subfolder that was open before.
-        if (_binMode) { await LoadFolderAsync(_group.Path); return; }
+        if (_binMode) { await LoadFolderAsync(_rootFolder); return; }
         await LoadRecycleBinAsync();
     }
 
@@ -485,6 +492,8 @@ public partial class GroupWindow : Window
         TitleText.Text = L.T("bin.name");
         BackButton.Visibility = Visibility.Visible;
         var entries = await Task.Run(ShellNamespace.ReadRecycleBin);
+        // The card left the bin while it was read.
+        if (!_binMode) return;
         _items.Clear();
         foreach (var entry in entries)
         {
@@ -645,7 +654,7 @@ public partial class GroupWindow : Window
     private async void OnBackClick(object? sender, RoutedEventArgs e)
     {
         // In bin mode, Back always leaves the bin for the group root, whatever the history holds.
-        if (_binMode) { await LoadFolderAsync(_group.Path); return; }
+        if (_binMode) { await LoadFolderAsync(_rootFolder); return; }
         if (_history.Count == 0) return;
         await LoadFolderAsync(_history.Pop());
     }
@@ -798,7 +807,7 @@ public partial class GroupWindow : Window
     {
         // Only the group's own folder is renamed from here. Subfolder titles are shown but cannot
         // be edited.
-        if (_currentFolder != _group.Path) return; // only the group's own title renames
+        if (_currentFolder != _rootFolder) return; // only the group's own title renames
         TitleBox.Text = TitleText.Text;
         TitleText.Visibility = Visibility.Collapsed;
         TitleBox.Visibility = Visibility.Visible;
@@ -835,15 +844,16 @@ public partial class GroupWindow : Window
         var name = TitleBox.Text.Trim();
         // Blank names, or names that are unchanged, touch nothing on disk.
         if (string.IsNullOrEmpty(name) || name == TitleText.Text) return;
-        var renamed = ShellActions.Rename(_group.Path, name);
+        var renamed = ShellActions.Rename(_rootFolder, name);
         if (renamed == null) return;
         // The saved desktop position is moved to the new path, so the group keeps its place after
         // the rename.
-        _settings.RenamePosition(_group.Path, renamed);
+        _settings.RenamePosition(_rootFolder, renamed);
         TitleText.Text = name;
-        // The root is still the same folder under its new path. _group.Path itself is readonly
-        // data and keeps the old path.
-        _currentFolder = renamed;
+        // The root is still the same folder under its new path; the tiles are reloaded so that they
+        // point inside it.
+        _currentFolder = _rootFolder = renamed;
+        ReloadCurrent();
         _service.Refresh();
     }
 
