@@ -256,7 +256,7 @@ public sealed class DesktopService : IDisposable
     {
         // Folders come first in every sort order; the chosen key only orders within each group.
         var ordered = Items.OrderByDescending(i => i.IsFolder);
-        IOrderedEnumerable<DesktopItem> thenByName = _settings.SortBy switch
+        IOrderedEnumerable<DesktopItem> sorted = _settings.SortBy switch
         {
             "type" => ordered.ThenBy(i => Path.GetExtension(i.Path), StringComparer.CurrentCultureIgnoreCase)
                              .ThenBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase),
@@ -264,13 +264,13 @@ public sealed class DesktopService : IDisposable
             "date" => ordered.ThenBy(ModifiedOf),
             _      => ordered.ThenBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase),
         };
-        var ordered2 = thenByName.ToList();
+        var arranged = sorted.ToList();
         // Descending turns the order round within each group; folders still come first.
         if (_settings.SortDescending)
-            ordered2 = Enumerable.Reverse(ordered2).OrderByDescending(i => i.IsFolder).ToList();
+            arranged = Enumerable.Reverse(arranged).OrderByDescending(i => i.IsFolder).ToList();
         var rows = Math.Max(1, RowCapacity);
         int col = 0, row = 0;
-        foreach (var item in ordered2)
+        foreach (var item in arranged)
         {
             item.Column = col;
             item.Row = row;
