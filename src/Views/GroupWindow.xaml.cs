@@ -89,12 +89,12 @@ public partial class GroupWindow : Window
         Native.SetWindowLongPtr(hwnd, Native.GWL_EXSTYLE, new IntPtr(ex));
 
         // Prefers the system backdrop. If that is unavailable, it falls back to the older acrylic
-        // blur and asks DWM (attribute 33) for the dark mode value 2.
+        // blur and asks DWM (attribute 33, the corner preference) for round corners, value 2.
         if (!Acrylic.ApplySystemBackdrop(this, 0xA0262424, true))
         {
             Acrylic.Apply(this, 0xB0141418);
-            int dark = 2;
-            Native.DwmSetWindowAttribute(hwnd, 33, ref dark, sizeof(int));
+            int corner = 2;
+            Native.DwmSetWindowAttribute(hwnd, 33, ref corner, sizeof(int));
         }
     }
 
