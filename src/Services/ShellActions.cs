@@ -74,7 +74,7 @@ namespace DesktopGroups.Services
             {
                 lpVerb = "properties",
                 lpFile = path,
-                nShow = 1, // SW_SHOWNORMAL
+                nShow = Native.SW_SHOWNORMAL,
                 fMask = 0x0000000Cu // SEE_MASK_INVOKEIDLIST
             };
             // cbSize must hold the struct's marshalled size or the call fails.

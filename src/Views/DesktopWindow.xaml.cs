@@ -36,7 +36,7 @@ public partial class DesktopWindow : Window
     public static readonly DependencyProperty ShowLabelsProperty =
         DependencyProperty.Register(nameof(ShowLabels), typeof(bool), typeof(DesktopWindow), new PropertyMetadata(true));
 
-    private const double DragThreshold = 6;
+    internal const double DragThreshold = 6;
 
     private readonly AppSettings _settings;
     private readonly DesktopService _service;

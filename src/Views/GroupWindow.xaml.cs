@@ -360,7 +360,7 @@ public partial class GroupWindow : Window
         var move = e.GetPosition(this) - _pressOrigin;
         // A drag starts only after the mouse moves 6 or more units on either axis from the press.
         // Smaller movements remain a click.
-        if (Math.Abs(move.X) < 6 && Math.Abs(move.Y) < 6) return;
+        if (Math.Abs(move.X) < DesktopWindow.DragThreshold && Math.Abs(move.Y) < DesktopWindow.DragThreshold) return;
         // In bin mode the item is dragged in a private format that only the restore zone accepts.
         // It is never dragged as a file path, because the path refers to the bin.
         if (_binMode) { StartBinDrag(_pressedItem); return; }
