@@ -223,13 +223,13 @@ namespace DesktopGroups.Services
         /// <summary>Makes a folder under <paramref name="parent"/> with a name nothing already has.</summary>
         public static string CreateUniqueFolder(string parent, string baseName)
         {
-            string take = SanitizeName(baseName);
-            string candidate = Path.Combine(parent, take);
+            string safeName = SanitizeName(baseName);
+            string candidate = Path.Combine(parent, safeName);
             // The first clash tries "name 2", then "name 3", and so on. A file with the name also
             // counts as taken.
             for (int n = 2; Directory.Exists(candidate) || File.Exists(candidate); n++)
             {
-                candidate = Path.Combine(parent, $"{take} {n}");
+                candidate = Path.Combine(parent, $"{safeName} {n}");
             }
             // A folder created in between by another process is not detected here.
             Directory.CreateDirectory(candidate);

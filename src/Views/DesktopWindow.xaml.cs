@@ -479,10 +479,10 @@ public partial class DesktopWindow : Window
         // Either move can fail on its own. The folder is removed only when both failed.
         // Directory.Delete without recursion only removes an empty folder, and any error is
         // ignored.
-        var movedA = ShellActions.MoveInto(target.Path, folder);
-        var movedB = ShellActions.MoveInto(dragged.Path, folder);
+        var movedTarget = ShellActions.MoveInto(target.Path, folder);
+        var movedDragged = ShellActions.MoveInto(dragged.Path, folder);
 
-        if (movedA is null && movedB is null)
+        if (movedTarget is null && movedDragged is null)
         {
             try { Directory.Delete(folder); } catch { }
             return;
@@ -803,12 +803,12 @@ public partial class DesktopWindow : Window
         if (string.IsNullOrWhiteSpace(newName) || newName == item.Name)
             return;
 
-        var done = ShellActions.Rename(item.Path, newName);
-        if (done is null)
+        var renamed = ShellActions.Rename(item.Path, newName);
+        if (renamed is null)
             return;
 
         // The saved grid position follows the file to its new path.
-        _settings.RenamePosition(item.Path, done);
+        _settings.RenamePosition(item.Path, renamed);
         _service.Refresh();
     }
 
