@@ -212,7 +212,7 @@ public sealed class ShellMenuSession : IDisposable
         uint flags = 0x10; // MF_POPUP
         if (position >= 0) flags |= 0x400;
         // With MF_POPUP the id argument carries the submenu handle instead of a command id.
-        ShellMenu.InsertMenuW(_hMenu, (uint)(position >= 0 ? position : -1), flags, (UIntPtr)(ulong)hSubMenu.ToInt64(), text);
+        ShellMenu.InsertMenuW(_hMenu, (uint)(position >= 0 ? position : -1), flags, (UIntPtr)hSubMenu, text);
         return new SubMenuBuilder(this, hSubMenu);
     }
 

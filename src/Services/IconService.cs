@@ -10,7 +10,6 @@ using System.Windows.Media.Imaging;
 using DesktopGroups.Interop;
 
 using WpfBitmapSource = System.Windows.Media.Imaging.BitmapSource;
-using WpfBitmapPalette = System.Windows.Media.Imaging.BitmapPalette;
 using WpfFormat = System.Windows.Media.PixelFormats;
 using WpfInt32Rect = System.Windows.Int32Rect;
 using WpfSizeOptions = System.Windows.Media.Imaging.BitmapSizeOptions;

@@ -537,8 +537,7 @@ public partial class DesktopWindow : Window
         {
             // PointToScreen returns physical screen pixels, which is why the DPI scale is passed
             // to GroupWindow along with this point.
-            var origin = Root.PointToScreen(new Point(item.X + TileWidth / 2, item.Y + TileHeight / 2));
-            return origin;
+            return Root.PointToScreen(new Point(item.X + TileWidth / 2, item.Y + TileHeight / 2));
         }
         catch
         {

@@ -215,8 +215,7 @@ public partial class GroupWindow : Window
         // _items.
         foreach (var item in _items.ToList())
         {
-            var image = await IconService.GetAsync(item.Path, 128, !item.IsFolder && IconService.WantsThumbnail(item.Path));
-            item.Icon = image;
+            item.Icon = await IconService.GetAsync(item.Path, 128, !item.IsFolder && IconService.WantsThumbnail(item.Path));
             // Nested previews are started without awaiting them, so a slow subgroup does not hold
             // up the icons of the tiles after it.
             if (item.IsGroup) _ = LoadNestedPreviewAsync(item);
